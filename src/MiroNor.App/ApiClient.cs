@@ -12,7 +12,7 @@ public class ApiClient
 
     public ApiClient(string baseUrl)
     {
-        _http = new HttpClient { BaseAddress = new Uri(baseUrl), Timeout = TimeSpan.FromSeconds(20) };
+        _http = new HttpClient { BaseAddress = new Uri(ApiBase.Or(baseUrl)), Timeout = TimeSpan.FromSeconds(20) };
     }
 
     public async Task<DeviceResponse?> RegisterDeviceAsync(string publicKey, string name)

@@ -15,7 +15,7 @@ public class AuthApiClient
 
     public AuthApiClient(string baseUrl)
     {
-        _http = new HttpClient { BaseAddress = new Uri(baseUrl), Timeout = TimeSpan.FromSeconds(35) };
+        _http = new HttpClient { BaseAddress = new Uri(ApiBase.Or(baseUrl)), Timeout = TimeSpan.FromSeconds(35) };
     }
 
     public async Task<RegisterResult> RegisterAsync(string email, string password)

@@ -1,0 +1,3 @@
+namespace MiroNor.App;
+
+public enum VpnState { Disconnected, Connecting, Connected, Error }
