@@ -20,7 +20,7 @@ using WFormsToolTipIcon = System.Windows.Forms.ToolTipIcon;
 
 namespace MiroNor.App
 {
-	public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector
+	public partial class MainWindow : System.Windows.Window
 	{
 		private bool _achShowing;
 		private int _achToken;
@@ -533,7 +533,7 @@ namespace MiroNor.App
 			Session.Changed += OnAccountSectionChanged;
 			RefreshAccountSection();
 			InitBannerSwipe();
-			if (!Session.SignedIn)
+			if (!Session.SignedIn && !AppPrefs.AccountBannerDismissed)
 			{
 				ShowBanner();
 			}

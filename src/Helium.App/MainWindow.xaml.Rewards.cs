@@ -415,7 +415,7 @@ public partial class MainWindow
         SpeedPing.Text = Loc.I["speed_ping_idle"];
         SpeedUp.Text = Loc.I["speed_up_idle"];
         SetNeedle(0, false);
-        var baseUrl = "https://speedtest.example";
+        var baseUrl = ApiBase.Or("https://speedtest.example");
         try
         {
             int ping = await SpeedTester.PingAsync(baseUrl);

@@ -126,6 +126,7 @@ namespace MiroNor.App
         private async void OnLoaded(object sender, RoutedEventArgs e)
         {
             UiFx.RoundClip(RootClip, 22);
+            InitCaptions();
             _ = System.Threading.Tasks.Task.Run(() => { try { SingBoxManager.Cleanup(); SingBoxManager.ClearStaleKillSwitch(); } catch { } });
             SingBoxManager.LoadCachedWhitelist();
             _ = RefreshWhitelistAsync();

@@ -355,7 +355,7 @@ namespace MiroNor.App
             if (p.RenderTransform is TranslateTransform tr)
                 tr.BeginAnimation(TranslateTransform.YProperty,
                     new DoubleAnimation(18, 0, Ms(320)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
-            StaggerReveal(p);
+            StaggerRevealCore(p);
         }
 
         private static void FadeOutPanel(Grid p)

@@ -353,7 +353,7 @@ public partial class PaywallView : UserControl
 
     // ---------- helpers ----------
 
-    private static void OpenUrl(string url)
+    internal static void OpenUrl(string url)
     {
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
         catch { /* no browser */ }

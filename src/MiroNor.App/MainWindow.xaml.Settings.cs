@@ -1,0 +1,98 @@
+using System.Windows;
+using System.Windows.Media.Animation;
+using System.Windows.Media;
+using Microsoft.Win32;
+using MiroNor.App.Services;
+
+namespace MiroNor.App;
+
+public partial class MainWindow
+{
+    // ---------------- Автозапуск (HKCU Run) ----------------
+    private void AutostartBtn_Click(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            using var key = Registry.CurrentUser.CreateSubKey(RunKey);
+            if (key.GetValue("MiroNor") != null) key.DeleteValue("MiroNor", false);
+            else key.SetValue("MiroNor", $"\"{Environment.ProcessPath}\"");
+        }
+        catch (Exception ex) { App.LogError(ex); }
+        UpdateAutostartState();
+    }
+
+    private void UpdateAutostartState()
+    {
+        bool on = false;
+        try
+        {
+            using var key = Registry.CurrentUser.OpenSubKey(RunKey);
+            on = key?.GetValue("MiroNor") != null;
+        }
+        catch { }
+        ShowToggle(AutostartTrack, AutostartThumb, AutostartState, on);
+    }
+
+    // ---------------- Лёгкий режим ----------------
+    private void PerfBtn_Click(object sender, RoutedEventArgs e)
+    {
+        _lite = !_lite;
+        AppPrefs.LiteMode = _lite;
+        AppPrefs.LiteModeSet = true;
+        ShowToggle(PerfTrack, PerfThumb, PerfState, _lite);
+        if (_lite)
+        {
+            _decoGen++;   // частицы прошлого поколения не перезапускаются
+            ParticleHost.Children.Clear();
+            foreach (var t in new[] { BlobAT, BlobBT })
+            {
+                t.BeginAnimation(TranslateTransform.XProperty, null);
+                t.BeginAnimation(TranslateTransform.YProperty, null);
+            }
+            foreach (var s in new[] { BlobAScale, BlobBScale, BlobCScale, OrbCoreScale })
+            {
+                s.BeginAnimation(ScaleTransform.ScaleXProperty, null);
+                s.BeginAnimation(ScaleTransform.ScaleYProperty, null);
+            }
+            OrbSpinRot.BeginAnimation(RotateTransform.AngleProperty, null);
+            OrbitRot.BeginAnimation(RotateTransform.AngleProperty, null);
+            StopConnectedPing();
+        }
+        else
+        {
+            StartAurora();
+            StartOrbFlourishes();
+            StartParticles();
+            EnhanceBackground();
+            StartOrbBreathe();
+            if (_vpnState == VpnState.Connected) StartConnectedPing();
+        }
+        SetStatus(_vpnState, _statusText);   // анимация шара под режим
+    }
+
+    // ---------------- Обновления ----------------
+    private async void UpdateBtn_Click(object sender, RoutedEventArgs e)
+    {
+        if (_updBusy) return;
+        _updBusy = true;
+        UpdateBtn.IsEnabled = false;
+        UpdateState.Text = Loc.T("update_checking");
+        try
+        {
+            var upd = await Updater.CheckAsync();
+            if (upd == null) UpdateState.Text = Loc.T("update_latest");
+            else
+            {
+                UpdateState.Text = string.Format(Loc.T("update_available"), upd.Version);
+                if (MessageBox.Show(string.Format(Loc.T("update_download_q"), upd.Version), "MiroNor", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
+                    PaywallView.OpenUrl(upd.Url);
+            }
+        }
+        catch { UpdateState.Text = Loc.T("update_failed"); }
+        finally
+        {
+            _updBusy = false;
+            UpdateBtn.IsEnabled = true;
+        }
+    }
+}
