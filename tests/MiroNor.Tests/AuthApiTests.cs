@@ -51,7 +51,9 @@ public class AuthApiTests
         await Auth.ResetAsync(email, State.LastCode(email, "reset"), "new-pass");
 
         await Assert.ThrowsAsync<AuthException>(() => Auth.LoginAsync(email, "old-pass"));
-        Assert.NotEmpty((await Auth.LoginAsync(email, "new-pass")).AccessToken);
+        await Session.SignInAsync(await Auth.LoginAsync(email, "new-pass"));
+        Assert.Equal(email, Session.Account!.Email);
+        await Session.SignOutAsync();
     }
 
     [Fact]
@@ -205,6 +207,8 @@ public class AuthApiTests
         Assert.True(step.Twofa);
         Assert.Empty(step.AccessToken);
         await Assert.ThrowsAsync<AuthException>(() => Auth.TwofaVerifyAsync(email, "000000"));
-        Assert.NotEmpty((await Auth.TwofaVerifyAsync(email, State.LastCode(email, "2fa"))).AccessToken);
+        await Session.SignInAsync(await Auth.TwofaVerifyAsync(email, State.LastCode(email, "2fa")));
+        Assert.True(Session.SignedIn);
+        await Session.SignOutAsync();
     }
 }

@@ -2,7 +2,7 @@ using System.ComponentModel;
 
 namespace MiroNor.App.Services;
 
-/// <summary>Локализация: русский и английский. TrExtension привязывается к Loc.I["key"].</summary>
+/// <summary>Локализация: русский и английский. TrExtension привязывается к индексатору Loc.I.</summary>
 public sealed class Loc : INotifyPropertyChanged
 {
     public static Loc I { get; } = new();
