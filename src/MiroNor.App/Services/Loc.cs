@@ -131,6 +131,8 @@ public sealed class Loc : INotifyPropertyChanged
         ["plan_month"] = ("Месяц", "Month"),
         ["plan_quarter"] = ("3 месяца", "3 months"),
         ["plan_year"] = ("Год", "Year"),
+        ["paywall_sub"] = ("Выберите тариф: все серверы, без рекламы и ограничений скорости", "Choose a plan: all servers, no ads, no speed limits"),
+        ["paywall_footer"] = ("Оплата — на защищённой странице платёжного сервиса", "Payment happens on the payment provider's secure page"),
         ["paywall_no_commit"] = ("Без обязательств", "No commitment"),
         ["paywall_permo"] = ("{0} ₽ в месяц", "{0} ₽ per month"),
         ["paywall_permo_total"] = ("{0} ₽ в месяц, выгоднее всего", "{0} ₽ per month, best value"),
