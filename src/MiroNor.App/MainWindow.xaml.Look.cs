@@ -239,6 +239,7 @@ public partial class MainWindow
         Themed(AchievementKicker, TextBlock.ForegroundProperty, "TextSecondary");
         AchievementIcon.FontSize = 26;
         AppOverlay.Background = Hex("#B3000000");
+        SetStatus(VpnState.Disconnected);   // до первой проверки состояния
     }
 
     /// <summary>Перевод того, что посчитано в коде; подписи из Tr меняются сами.</summary>
