@@ -98,7 +98,7 @@ public class AuthApiTests
     [Fact]
     public async Task Wheel_spin_takes_the_cost_pays_the_prize_and_refuses_when_short()
     {
-        var (_, a) = await NewAccountAsync();
+        var (email, a) = await NewAccountAsync();
         await Auth.ClaimQuestAsync(a.AccessToken, "login");
         await Auth.OpenChestAsync(a.AccessToken);
         var wheel = await Auth.GetWheelAsync(a.AccessToken);
@@ -109,8 +109,10 @@ public class AuthApiTests
         Assert.Equal(wheel.Prizes[spin.Index].Id, spin.Prize.Id);
         int paid = spin.Prize.Type == "coins" ? spin.Prize.Amount : spin.Prize.Type == "jackpot" ? wheel.Jackpot + wheel.Cost / 2 : 0;
         Assert.Equal(paid, spin.Balance);
-        if (spin.Balance < wheel.Cost)
-            Assert.Equal("Недостаточно монет", (await Assert.ThrowsAsync<AuthException>(() => Auth.SpinWheelAsync(a.AccessToken))).Message);
+        State.Find(email)!.Coins = wheel.Cost - 1;
+        var refused = await Assert.ThrowsAsync<AuthException>(() => Auth.SpinWheelAsync(a.AccessToken));
+        Assert.Equal("Недостаточно монет", refused.Message);
+        Assert.Equal(wheel.Cost - 1, (await Auth.GetWheelAsync(a.AccessToken)).Balance);
 
         var wins = await Auth.GetWinsAsync();
         Assert.Contains(wins.Wins, w => w.Label == spin.Prize.Label);
