@@ -229,19 +229,20 @@ public static class Backend
         }));
         app.MapGet("/api/season", (HttpContext ctx) => WithAccount(ctx, acc =>
         {
-            var tiers = Game.Tiers(acc, s.Active(acc.Plan, acc.ExpiresAt));
+            var tiers = Game.Tiers(acc);
+            bool paid = s.Active(acc.Plan, acc.ExpiresAt);
             return Results.Json(new
             {
                 seasonId = Game.SeasonId, seasonXp = acc.Xp, level = tiers.Count(t => t.Unlocked), tierXp = Game.TierXp,
-                maxTier = tiers.Count, tiers, premiumUnlocked = s.Active(acc.Plan, acc.ExpiresAt),
-                claimable = tiers.Count(t => t.Unlocked && (!t.FreeClaimed || (s.Active(acc.Plan, acc.ExpiresAt) && !t.PremiumClaimed))),
+                maxTier = tiers.Count, tiers, premiumUnlocked = paid,
+                claimable = tiers.Count(t => t.Unlocked && (!t.FreeClaimed || (paid && !t.PremiumClaimed))),
                 coins = acc.Coins
             });
         }));
         app.MapPost("/api/season/claim", (HttpContext ctx, TierReq b) => WithAccount(ctx, acc =>
         {
             bool premium = b.Track == "premium";
-            var t = Game.Tiers(acc, s.Active(acc.Plan, acc.ExpiresAt)).FirstOrDefault(x => x.Tier == b.Tier);
+            var t = Game.Tiers(acc).FirstOrDefault(x => x.Tier == b.Tier);
             if (t == null || !t.Unlocked) return Err(400, "Ступень ещё не открыта", code: "locked");
             if (premium && !s.Active(acc.Plan, acc.ExpiresAt)) return Err(403, "Премиум-дорожка только с подпиской", code: "premium_required");
             if (!acc.SeasonClaims.Add($"{b.Tier}:{(premium ? "premium" : "free")}")) return Err(409, "Награда уже получена", code: "claimed");

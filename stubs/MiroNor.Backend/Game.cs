@@ -91,7 +91,7 @@ public static class Game
         new("streak_3", "🔥", "Три дня подряд", "Открывать сундук 3 дня", "medium", a.ChestStreak >= 3, 30),
     };
 
-    public static List<SeasonTier> Tiers(Account a, bool premium) => Enumerable.Range(1, 5).Select(t => new SeasonTier(
+    public static List<SeasonTier> Tiers(Account a) => Enumerable.Range(1, 5).Select(t => new SeasonTier(
         t, new TierReward(10 * t, 0), new TierReward(20 * t, t == 5 ? 3 : 0), a.Xp >= t * TierXp,
         a.SeasonClaims.Contains($"{t}:free"), a.SeasonClaims.Contains($"{t}:premium"), t * TierXp)).ToList();
 }
