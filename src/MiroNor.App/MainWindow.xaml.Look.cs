@@ -70,6 +70,8 @@ public partial class MainWindow
         CoinsHeader.Padding = new Thickness(10, 4, 10, 4);
         CoinsHeader.CornerRadius = new CornerRadius(12);
         Themed(CoinsHeader, Border.BackgroundProperty, "GlassFill");
+        ((Border)((Grid)RootClip.Child).Children[1]).Background = Brushes.Transparent;   // шапка ловит перетаскивание
+        CoinsHeader.MouseLeftButtonDown += (_, e) => e.Handled = true;   // клик по монетам — не перетаскивание
         Tr(NavHome, ContentProperty, "nav_home");
         Tr(NavTariffs, ContentProperty, "nav_tariffs");
         Tr(NavWheel, ContentProperty, "nav_wheel");
@@ -232,7 +234,13 @@ public partial class MainWindow
             banner.CornerRadius = new CornerRadius(16);
             Themed(banner, Border.BackgroundProperty, "GlassFillStrong");
         }
-        ((StackPanel)AccountBanner.Child).Children.Insert(0, TrText("banner_text"));
+        // текст переносится слева от кнопок
+        var bannerButtons = (StackPanel)AccountBanner.Child;
+        var bannerRow = new DockPanel();
+        AccountBanner.Child = bannerRow;
+        DockPanel.SetDock(bannerButtons, Dock.Right);
+        bannerRow.Children.Add(bannerButtons);
+        bannerRow.Children.Add(TrText("banner_text"));
         Tr(BannerCreateBtn, ContentProperty, "banner_create");
         BannerCloseBtn.Content = "✕";
         Tr(AchievementKicker, TextBlock.TextProperty, "ach_unlocked");

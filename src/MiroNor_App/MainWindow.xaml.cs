@@ -119,7 +119,7 @@ namespace MiroNor.App
 
         public MainWindow()
         {
-            InitializeComponent();
+            BeginInit(); InitializeComponent(); EndInit();
             Loaded += OnLoaded;
         }
 
