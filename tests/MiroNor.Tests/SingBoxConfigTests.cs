@@ -46,6 +46,11 @@ public class SingBoxConfigTests
         Assert.Contains(Rules(c), r => (string?)r["domain_suffix"]?[0] == "bank.example" && (string?)r["outbound"] == "direct");
         Assert.Equal("proxy", (string?)c["route"]!["final"]);
         Assert.DoesNotContain(Rules(c), r => r["process_name"] != null);
+        // DNS in sing-box 1.12+ typed form; the vless server's domain resolves locally
+        var dns = c["dns"]!["servers"]!.AsArray();
+        Assert.All(dns, d => Assert.Null(d!["address"]));
+        Assert.Equal(["https", "local"], dns.Select(d => (string?)d!["type"]));
+        Assert.Equal("local", (string?)c["route"]!["default_domain_resolver"]);
 
         AppPrefs.AdBlock = false;
         AppPrefs.ReverseSplit = true;
@@ -55,6 +60,8 @@ public class SingBoxConfigTests
         Assert.DoesNotContain(Rules(c), r => (string?)r["rule_set"] == "ads");
         Assert.Equal("direct", (string?)c["route"]!["final"]);
         Assert.Contains(Rules(c), r => (string?)r["process_name"]?[0] == "Telegram.exe" && (string?)r["outbound"] == "proxy");
+        // the watchdog's probe still goes through the server
+        Assert.Contains(Rules(c), r => (string?)r["domain"]?[0] == "www.gstatic.com" && (string?)r["outbound"] == "proxy");
         Assert.Equal("firefox", (string?)c["outbounds"]![0]!["tls"]!["utls"]!["fingerprint"]);
 
         // кэш whitelist переживает перезапуск

@@ -13,6 +13,8 @@ namespace MiroNor.App.Services;
 public static class SingBoxManager
 {
     public const int ProxyPort = 2080;
+    // адрес проверки CheckAsync: всегда через proxy, иначе в обратном сплите она уйдёт мимо сервера
+    private const string ProbeHost = "www.gstatic.com";
     private const string InetKey = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
     private static readonly string Dir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MiroNor");
@@ -45,7 +47,8 @@ public static class SingBoxManager
         {
             new JsonObject { ["action"] = "sniff" },
             new JsonObject { ["protocol"] = "dns", ["action"] = "hijack-dns" },
-            new JsonObject { ["ip_is_private"] = true, ["outbound"] = "direct" }
+            new JsonObject { ["ip_is_private"] = true, ["outbound"] = "direct" },
+            new JsonObject { ["domain"] = new JsonArray(ProbeHost), ["outbound"] = "proxy" }
         };
         var ruleSets = new JsonArray();
         if (AppPrefs.AdBlock)
@@ -69,8 +72,8 @@ public static class SingBoxManager
             ["dns"] = new JsonObject
             {
                 ["servers"] = new JsonArray(
-                    new JsonObject { ["tag"] = "remote", ["address"] = "https://1.1.1.1/dns-query", ["detour"] = "proxy" },
-                    new JsonObject { ["tag"] = "local", ["address"] = "local", ["detour"] = "direct" }),
+                    new JsonObject { ["type"] = "https", ["tag"] = "remote", ["server"] = "1.1.1.1", ["detour"] = "proxy" },
+                    new JsonObject { ["type"] = "local", ["tag"] = "local" }),
                 ["final"] = reverse ? "local" : "remote"
             },
             ["inbounds"] = inbounds,
@@ -90,6 +93,7 @@ public static class SingBoxManager
             ["route"] = new JsonObject
             {
                 ["rules"] = rules, ["rule_set"] = ruleSets, ["auto_detect_interface"] = true,
+                ["default_domain_resolver"] = "local",   // адрес сервера vless
                 // обратный сплит: через VPN только выбранные программы
                 ["final"] = reverse ? "direct" : "proxy"
             }
@@ -123,7 +127,7 @@ public static class SingBoxManager
         { Timeout = TimeSpan.FromSeconds(8) };
         try
         {
-            using var resp = await http.GetAsync("https://www.gstatic.com/generate_204");
+            using var resp = await http.GetAsync($"https://{ProbeHost}/generate_204");
             return resp.IsSuccessStatusCode;
         }
         catch { return false; }
