@@ -10,6 +10,7 @@ public static class Backend
     {
         var app = WebApplication.CreateBuilder(args).Build();
         var s = State.Instance;
+        s.LatestVersion = app.Configuration["LatestVersion"] ?? s.LatestVersion;
 
         IResult Err(int status, string error, bool needVerify = false, string? code = null) =>
             Results.Json(new { error, needVerify, code }, statusCode: status);
@@ -287,6 +288,9 @@ public static class Backend
             var id = Guid.NewGuid().ToString("N");
             return Results.Json(new { confirmationUrl = $"{ctx.Request.Scheme}://{ctx.Request.Host}/pay/{id}", paymentId = id });
         }));
+        app.MapGet("/pay/{id}", (string id) => Results.Content(
+            $"<html><body><h1>MiroNor stand-in</h1><p>Payment {id}: this stand-in takes no payment and grants nothing.</p></body></html>",
+            "text/html; charset=utf-8"));
         app.MapPost("/api/billing/claim-trial", (HttpContext ctx, DeviceReq b) =>
             Err(403, "Пробный период выдаёт Telegram-бот", code: "trial_via_telegram"));
         app.MapPost("/api/billing/link", (HttpContext ctx, DeviceReq b) => WithAccount(ctx, acc =>
@@ -371,7 +375,7 @@ public static class Backend
                         protocol = "reality",
                         reality = (object?)new
                         {
-                            server = srv.Host, port = 443, uuid = State.Uuid(dev.Id), publicKey = srv.Key, shortId = srv.ShortId,
+                            server = srv.Host, port = 443, uuid = State.Uuid(dev.Id), publicKey = srv.RealityKey, shortId = srv.ShortId,
                             serverName = "www.microsoft.com", flow = "xtls-rprx-vision", fingerprint = "chrome",
                             fingerprints = new[] { "chrome", "firefox", "safari", "edge" }
                         },

@@ -67,6 +67,8 @@ public class Device
 public record Node(string Id, string Host, string CountryCode, string CountryName, string Status, int Load, string Protocol)
 {
     public string Key { get; } = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
+    /// <summary>The same key as sing-box reads a Reality key: unpadded base64url.</summary>
+    public string RealityKey => Key.TrimEnd('=').Replace('+', '-').Replace('/', '_');
     public string ShortId { get; } = Convert.ToHexString(RandomNumberGenerator.GetBytes(4)).ToLowerInvariant();
 }
 
@@ -81,7 +83,7 @@ public class State
     public Dictionary<string, (Account Acc, DateTime Until)> Access { get; } = new();
     public Dictionary<string, (Account Acc, DateTime Until)> Refresh { get; } = new();
     private readonly Dictionary<(string, string), string> _codes = new();
-    /// <summary>Письма с кодами: ничего не отправляется, их читает только тест.</summary>
+    /// <summary>Письма с кодами для тестов; человеку они печатаются в консоль (SendCode).</summary>
     public List<Mail> Outbox { get; } = new();
     public List<object> Wins { get; } = new();
     public int JackpotPool { get; set; } = Game.JackpotStart;
@@ -145,6 +147,7 @@ public class State
         var code = RandomNumberGenerator.GetInt32(100000, 1000000).ToString();
         _codes[(email, kind)] = code;
         Outbox.Add(new Mail(email, kind, code));
+        Console.WriteLine($"mail to {email}: {kind} code {code}");   // the stand-in's mail service
     }
 
     public bool TakeCode(string email, string kind, string? code) =>
