@@ -577,6 +577,7 @@ namespace MiroNor.App
 				{
 					ShowAnnouncementAsync();
 					CheckAchievementsAsync();
+					if (PanelWheel.Visibility == Visibility.Visible) LoadWheelAsync();
 				}
 			};
 			ShowOverlay(authWindow);

@@ -255,6 +255,7 @@ public partial class MainWindow
     {
         if (!Dispatcher.CheckAccess()) { Dispatcher.Invoke(OnLanguageChanged); return; }
         SetStatus(_vpnState, _statusText);
+        if (_tray?.ContextMenuStrip is { } tray) { tray.Items[1].Text = Loc.T("tray_open"); tray.Items[2].Text = Loc.T("tray_exit"); }
         UpdateAccountUi();
         UpdateServerHint();
         ServerCombo.Items.Refresh();

@@ -1,21 +1,21 @@
 using System.Windows;
 using System.Windows.Media.Animation;
 using System.Windows.Media;
-using Microsoft.Win32;
+using System.Diagnostics;
 using MiroNor.App.Services;
 
 namespace MiroNor.App;
 
 public partial class MainWindow
 {
-    // ---------------- Автозапуск (HKCU Run) ----------------
+    // ---------------- Автозапуск: задача при входе с наивысшими правами ----------------
+    // приложение требует администратора, а из HKCU Run Windows такое при входе не запускает
     private void AutostartBtn_Click(object sender, RoutedEventArgs e)
     {
         try
         {
-            using var key = Registry.CurrentUser.CreateSubKey(RunKey);
-            if (key.GetValue("MiroNor") != null) key.DeleteValue("MiroNor", false);
-            else key.SetValue("MiroNor", $"\"{Environment.ProcessPath}\"");
+            if (Schtasks("/Query /TN MiroNor") == 0) Schtasks("/Delete /TN MiroNor /F");
+            else Schtasks($"/Create /TN MiroNor /TR \"\\\"{Environment.ProcessPath}\\\"\" /SC ONLOGON /RL HIGHEST /F");
         }
         catch (Exception ex) { App.LogError(ex); }
         UpdateAutostartState();
@@ -24,13 +24,16 @@ public partial class MainWindow
     private void UpdateAutostartState()
     {
         bool on = false;
-        try
-        {
-            using var key = Registry.CurrentUser.OpenSubKey(RunKey);
-            on = key?.GetValue("MiroNor") != null;
-        }
+        try { on = Schtasks("/Query /TN MiroNor") == 0; }
         catch { }
         ShowToggle(AutostartTrack, AutostartThumb, AutostartState, on);
+    }
+
+    private static int Schtasks(string args)
+    {
+        using var p = Process.Start(new ProcessStartInfo("schtasks.exe", args) { UseShellExecute = false, CreateNoWindow = true })!;
+        p.WaitForExit();
+        return p.ExitCode;
     }
 
     // ---------------- Лёгкий режим ----------------

@@ -68,6 +68,36 @@ public class SessionTests
     }
 
     [Fact]
+    public async Task Saved_session_restored_with_the_server_down_keeps_its_account()
+    {
+        var (email, auth) = await NewAccountAsync();
+        await Session.SignInAsync(auth);
+        var file = Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, "MiroNor", "session.json");
+        var saved = File.ReadAllText(file);
+        await Session.SignOutAsync();
+        File.WriteAllText(file, saved);   // as at the next start
+
+        int changes = 0;
+        Action onChange = () => changes++;
+        Session.Changed += onChange;
+        try
+        {
+            await WhileDownAsync(async () =>
+            {
+                await Assert.ThrowsAsync<HttpRequestException>(Session.TryRestoreAsync);   // /api/me unreachable
+                Assert.True(Session.SignedIn);
+                Assert.Equal(email, Session.Account?.Email);
+                Assert.True(changes > 0);
+            });
+        }
+        finally
+        {
+            Session.Changed -= onChange;
+            await Session.SignOutAsync();
+        }
+    }
+
+    [Fact]
     public async Task Effective_access_follows_the_server_and_reports_when_it_is_down()
     {
         var device = await NewDeviceAsync();

@@ -62,6 +62,8 @@ public static class Session
         try { if (File.Exists(FilePath)) _tokens = JsonSerializer.Deserialize<Tokens>(File.ReadAllText(FilePath)); }
         catch { _tokens = null; }
         if (_tokens == null) return false;
+        Account = _tokens.Account;   // аккаунт известен и без сети
+        Changed?.Invoke();
         if (await GetValidAccessTokenAsync() == null) return false;
         try { await RefreshMeAsync(); } catch (AuthException) { Clear(); }
         return SignedIn;
@@ -136,10 +138,10 @@ public static class Session
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-            File.WriteAllText(FilePath, JsonSerializer.Serialize(_tokens));
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(_tokens! with { Account = Account }));
         }
         catch { }
     }
 
-    private sealed record Tokens(string AccessToken, string RefreshToken, DateTime ExpiresAt);
+    private sealed record Tokens(string AccessToken, string RefreshToken, DateTime ExpiresAt, AccountInfo? Account = null);
 }
