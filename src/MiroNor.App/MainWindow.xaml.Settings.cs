@@ -21,10 +21,10 @@ public partial class MainWindow
         UpdateAutostartState();
     }
 
-    private void UpdateAutostartState()
+    private async void UpdateAutostartState()
     {
         bool on = false;
-        try { on = Schtasks("/Query /TN MiroNor") == 0; }
+        try { on = await Task.Run(() => Schtasks("/Query /TN MiroNor") == 0); }   // не держит окно на старте и при смене языка
         catch { }
         ShowToggle(AutostartTrack, AutostartThumb, AutostartState, on);
     }
