@@ -25,6 +25,7 @@ namespace MiroNor.App
 		private bool _achShowing;
 		private int _achToken;
 		private bool _achDragging;
+		private bool _achDue;
 
 		private double _achStartX;
 
@@ -766,6 +767,7 @@ namespace MiroNor.App
 			{
 				base.Dispatcher.Invoke(delegate
 				{
+					_achDue = token == _achToken && _achDragging;
 					if (token == _achToken && !_achDragging)
 					{
 						FinishAchievement(animateOut: true);
@@ -800,6 +802,7 @@ namespace MiroNor.App
 		private void Ach_Down(object sender, MouseButtonEventArgs e)
 		{
 			_achDragging = true;
+			_achDue = false;
 			_achStartX = e.GetPosition(this).X;
 			AchievementT.BeginAnimation(TranslateTransform.XProperty, null);
 			AchievementBanner.CaptureMouse();
@@ -854,6 +857,10 @@ namespace MiroNor.App
 					}
 				});
 				AchievementBanner.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(AchievementBanner.Opacity, 1.0, Ms(220.0)));
+				if (_achDue)
+				{
+					FinishAchievement(animateOut: true);
+				}
 			}
 		}
 

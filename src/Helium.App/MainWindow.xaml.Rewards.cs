@@ -318,16 +318,16 @@ public partial class MainWindow
         try
         {
             var token = await Session.GetValidAccessTokenAsync();
-            if (token is null) return;
+            if (token is null) { UpdateSeasonUi(_season); return; }
             foreach (var t in _season.Tiers.Where(t => t.Unlocked))
             {
                 if (!t.FreeClaimed)
                 {
-                    try { var r = await _authApi.ClaimSeasonTierAsync(token, t.Tier, "free"); if (r.Ok) { Session.SetCoins(r.Balance); got++; } } catch { }
+                    try { var r = await _authApi.ClaimSeasonTierAsync(token, t.Tier, "free"); if (r.Ok) { Session.SetCoins(r.Balance); got++; } } catch (AuthException ex) { Notify(ex.Message, System.Windows.Forms.ToolTipIcon.Warning); } catch { }
                 }
                 if (_season.PremiumUnlocked && !t.PremiumClaimed)
                 {
-                    try { var r = await _authApi.ClaimSeasonTierAsync(token, t.Tier, "premium"); if (r.Ok) { Session.SetCoins(r.Balance); got++; } } catch { }
+                    try { var r = await _authApi.ClaimSeasonTierAsync(token, t.Tier, "premium"); if (r.Ok) { Session.SetCoins(r.Balance); got++; } } catch (AuthException ex) { Notify(ex.Message, System.Windows.Forms.ToolTipIcon.Warning); } catch { }
                 }
             }
         }

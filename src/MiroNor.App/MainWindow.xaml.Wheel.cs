@@ -58,10 +58,10 @@ public partial class MainWindow
         if (_wheelBusy) return;
         if (!Session.SignedIn) { OpenAuthDialog(); return; }
         if (Session.Coins < _wheelCost) { UpdateSpinLock(); ShakeWindow(); return; }
-        var token = await Session.GetValidAccessTokenAsync();
-        if (token == null) { OpenAuthDialog(); return; }
-        _wheelBusy = true;
+        _wheelBusy = true;   // до await: второй клик, пока обновляется токен, не запустит второй спин
         SpinBtn.IsEnabled = false;
+        var token = await Session.GetValidAccessTokenAsync();
+        if (token == null) { _wheelBusy = false; UpdateSpinLock(); OpenAuthDialog(); return; }
         WheelResultText.Text = "";
         try
         {

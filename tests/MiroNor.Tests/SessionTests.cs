@@ -84,7 +84,7 @@ public class SessionTests
         {
             await WhileDownAsync(async () =>
             {
-                await Assert.ThrowsAsync<HttpRequestException>(Session.TryRestoreAsync);   // /api/me unreachable
+                Assert.True(await Session.TryRestoreAsync());   // /api/me unreachable
                 Assert.True(Session.SignedIn);
                 Assert.Equal(email, Session.Account?.Email);
                 Assert.True(changes > 0);

@@ -65,7 +65,7 @@ public static class Session
         Account = _tokens.Account;   // аккаунт известен и без сети
         Changed?.Invoke();
         if (await GetValidAccessTokenAsync() == null) return false;
-        try { await RefreshMeAsync(); } catch (AuthException) { Clear(); }
+        try { await RefreshMeAsync(); } catch (AuthException) { Clear(); } catch { }   // нет сети — вход остаётся
         return SignedIn;
     }
 

@@ -717,7 +717,7 @@ public partial class ServerMapWindow : UserControl
 
     void Map_Move(object sender, MouseEventArgs e)
     {
-        if (!_panning) return;
+        if (!_panning || e.LeftButton != MouseButtonState.Pressed) return;   // захват потерян — кнопка уже отпущена
         var p = e.GetPosition(MapViewport);
         _panX = Math.Max(MapW * (1 - _scale), Math.Min(0, _panOx + (p.X - _panStart.X)));
         _panY = Math.Max(MapH * (1 - _scale), Math.Min(0, _panOy + (p.Y - _panStart.Y)));
