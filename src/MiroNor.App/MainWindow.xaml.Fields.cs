@@ -667,7 +667,7 @@ namespace MiroNor.App
 				return;
 			}
 			DoubleAnimationUsingKeyFrames anim = new DoubleAnimationUsingKeyFrames();
-			double[,] array = new double[6, 2]
+			double[,] frames = new double[6, 2]
 			{
 				{ 0.0, 0.0 },
 				{ 45.0, -10.0 },
@@ -676,9 +676,9 @@ namespace MiroNor.App
 				{ 205.0, 4.0 },
 				{ 260.0, 0.0 }
 			};
-			for (int j = 0; j < array.GetLength(0); j++)
+			for (int j = 0; j < frames.GetLength(0); j++)
 			{
-				anim.KeyFrames.Add(new EasingDoubleKeyFrame(array[j, 1], KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(array[j, 0])), new CubicEase
+				anim.KeyFrames.Add(new EasingDoubleKeyFrame(frames[j, 1], KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(frames[j, 0])), new CubicEase
 				{
 					EasingMode = EasingMode.EaseOut
 				}));

@@ -355,7 +355,7 @@ namespace MiroNor.App
             if (p.RenderTransform is TranslateTransform tr)
                 tr.BeginAnimation(TranslateTransform.YProperty,
                     new DoubleAnimation(18, 0, Ms(320)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
-            StaggerRevealCore(p);
+            StaggerReveal(p);
         }
 
         private static void FadeOutPanel(Grid p)

@@ -20,7 +20,7 @@ public partial class MainWindow
     /// "Шик-reveal" секции: fade-in + всплывание снизу для видимых элементов первой StackPanel внутри панели,
     /// каждый со своим таймингом (лесенка stagger 45мс, не больше 9 шагов).
     /// </summary>
-    private void StaggerRevealCore(Grid panel)
+    private void StaggerReveal(Grid panel)
     {
         var card = FirstStackPanel(panel);
         if (card == null) return;

@@ -87,8 +87,8 @@ namespace MiroNor.App
                 int seed = (_confSeed++ * 2654435761L).GetHashCode();
                 double fx = Math.Abs((int)(seed % 1000)) / 1000.0;
                 int ci = Math.Abs((int)(seed / 7) % ConfettiColors.Length);
-                bool long_ = (i % 5 == 0);
-                var rect = new Rectangle { Width = long_ ? 5 : 8, Height = long_ ? 20 : 12, RadiusX = 2, RadiusY = 2, Fill = new SolidColorBrush(ConfettiColors[ci]), Opacity = 0.95 };
+                bool isLong = i % 5 == 0;
+                var rect = new Rectangle { Width = isLong ? 5 : 8, Height = isLong ? 20 : 12, RadiusX = 2, RadiusY = 2, Fill = new SolidColorBrush(ConfettiColors[ci]), Opacity = 0.95 };
                 var rot = new RotateTransform(0);
                 rect.RenderTransform = rot; rect.RenderTransformOrigin = new Point(0.5, 0.5);
                 double xStart = fx * w;
@@ -219,8 +219,8 @@ namespace MiroNor.App
             int sel = 0;
             for (int i = 0; i < Loc.Languages.Length; i++)
             {
-                LangCombo.Items.Add(Loc.Languages[i].Item2);
-                if (Loc.Languages[i].Item1 == Loc.I.Current) sel = i;
+                LangCombo.Items.Add(Loc.Languages[i].Name);
+                if (Loc.Languages[i].Code == Loc.I.Current) sel = i;
             }
             LangCombo.SelectedIndex = sel;
             _langInit = false;
@@ -231,8 +231,8 @@ namespace MiroNor.App
             int i = LangCombo.SelectedIndex;
             if (i >= 0 && i < Loc.Languages.Length)
             {
-                Loc.I.SetLanguage(Loc.Languages[i].Item1);
-                AppPrefs.Language = Loc.Languages[i].Item1;
+                Loc.I.SetLanguage(Loc.Languages[i].Code);
+                AppPrefs.Language = Loc.Languages[i].Code;
             }
         }
 

@@ -109,28 +109,28 @@ public partial class ServerMapWindow : UserControl
         _clientMapX = (_clientLon.Value + 180.0) / 360.0 * MapW;
         _clientMapY = (90.0 - _clientLat.Value) / 180.0 * MapH;
 
-        var zelenka = Color.FromRgb(52, 211, 153);
+        var green = Color.FromRgb(52, 211, 153);
         var g = new Canvas { Width = 44, Height = 60, IsHitTestVisible = false };
 
         var glow = new Ellipse { Width = 30, Height = 30, Effect = new System.Windows.Media.Effects.BlurEffect { Radius = 10 } };
-        glow.Fill = new RadialGradientBrush(Color.FromArgb(170, zelenka.R, zelenka.G, zelenka.B),
-            Color.FromArgb(0, zelenka.R, zelenka.G, zelenka.B));
+        glow.Fill = new RadialGradientBrush(Color.FromArgb(170, green.R, green.G, green.B),
+            Color.FromArgb(0, green.R, green.G, green.B));
         Canvas.SetLeft(glow, 7); Canvas.SetTop(glow, 7);
         g.Children.Add(glow);
 
-        var pulse = new Ellipse { Width = 14, Height = 14, Stroke = new SolidColorBrush(zelenka), StrokeThickness = 2 };
+        var pulse = new Ellipse { Width = 14, Height = 14, Stroke = new SolidColorBrush(green), StrokeThickness = 2 };
         pulse.RenderTransformOrigin = new Point(0.5, 0.5);
         var pScale = new ScaleTransform(1, 1);
         pulse.RenderTransform = pScale;
         Canvas.SetLeft(pulse, 15); Canvas.SetTop(pulse, 15);
         g.Children.Add(pulse);
-        var k = new DoubleAnimation(1, 3, TimeSpan.FromSeconds(1.9)) { RepeatBehavior = RepeatBehavior.Forever };
-        var fadeO = new DoubleAnimation(0.85, 0, TimeSpan.FromSeconds(1.9)) { RepeatBehavior = RepeatBehavior.Forever };
-        pScale.BeginAnimation(ScaleTransform.ScaleXProperty, k);
-        pScale.BeginAnimation(ScaleTransform.ScaleYProperty, k);
-        pulse.BeginAnimation(OpacityProperty, fadeO);
+        var expand = new DoubleAnimation(1, 3, TimeSpan.FromSeconds(1.9)) { RepeatBehavior = RepeatBehavior.Forever };
+        var fade = new DoubleAnimation(0.85, 0, TimeSpan.FromSeconds(1.9)) { RepeatBehavior = RepeatBehavior.Forever };
+        pScale.BeginAnimation(ScaleTransform.ScaleXProperty, expand);
+        pScale.BeginAnimation(ScaleTransform.ScaleYProperty, expand);
+        pulse.BeginAnimation(OpacityProperty, fade);
 
-        var ctr = new Ellipse { Width = 13, Height = 13, Fill = new SolidColorBrush(zelenka),
+        var ctr = new Ellipse { Width = 13, Height = 13, Fill = new SolidColorBrush(green),
             Stroke = Brushes.White, StrokeThickness = 2.5 };
         Canvas.SetLeft(ctr, 15.5); Canvas.SetTop(ctr, 15.5);
         g.Children.Add(ctr);
@@ -138,13 +138,13 @@ public partial class ServerMapWindow : UserControl
         var label = new Border
         {
             Background = new SolidColorBrush(Color.FromArgb(204, 9, 26, 18)),
-            BorderBrush = new SolidColorBrush(Color.FromArgb(136, zelenka.R, zelenka.G, zelenka.B)),
+            BorderBrush = new SolidColorBrush(Color.FromArgb(136, green.R, green.G, green.B)),
             BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(7),
             Padding = new Thickness(7, 1, 7, 2),
             Child = new TextBlock
             {
                 Text = Services.Loc.I["map_you"],
-                Foreground = new SolidColorBrush(zelenka), FontSize = 11, FontWeight = FontWeights.Bold
+                Foreground = new SolidColorBrush(green), FontSize = 11, FontWeight = FontWeights.Bold
             }
         };
         label.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
@@ -159,15 +159,15 @@ public partial class ServerMapWindow : UserControl
     /// <summary>Пунктир от клиента к выбранному серверу с «пингом» — рисуется в экранной системе.</summary>
     void CreateLink()
     {
-        var zelenka = Color.FromRgb(52, 211, 153);
+        var green = Color.FromRgb(52, 211, 153);
         _link = new Line
         {
-            Stroke = new SolidColorBrush(zelenka), StrokeThickness = 2.4,
+            Stroke = new SolidColorBrush(green), StrokeThickness = 2.4,
             StrokeDashArray = new DoubleCollection(new[] { 5.0, 4.0 }),
             StrokeDashCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round, StrokeStartLineCap = PenLineCap.Round,
             IsHitTestVisible = false, Visibility = Visibility.Collapsed,
             Effect = new System.Windows.Media.Effects.DropShadowEffect
-            { Color = zelenka, BlurRadius = 9, ShadowDepth = 0, Opacity = 0.9 }
+            { Color = green, BlurRadius = 9, ShadowDepth = 0, Opacity = 0.9 }
         };
         // бегущие штрихи
         _link.BeginAnimation(Shape.StrokeDashOffsetProperty,
@@ -176,17 +176,17 @@ public partial class ServerMapWindow : UserControl
 
         _linkText = new TextBlock
         {
-            Foreground = new SolidColorBrush(zelenka), FontSize = 12, FontWeight = FontWeights.Bold
+            Foreground = new SolidColorBrush(green), FontSize = 12, FontWeight = FontWeights.Bold
         };
         _linkLabel = new Border
         {
             Background = new SolidColorBrush(Color.FromArgb(230, 9, 26, 18)),
-            BorderBrush = new SolidColorBrush(Color.FromArgb(136, 52, 211, 153)),
+            BorderBrush = new SolidColorBrush(Color.FromArgb(136, green.R, green.G, green.B)),
             BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8),
             Padding = new Thickness(8, 2, 8, 3), IsHitTestVisible = false, Visibility = Visibility.Collapsed,
             Child = _linkText,
             Effect = new System.Windows.Media.Effects.DropShadowEffect
-            { Color = zelenka, BlurRadius = 8, ShadowDepth = 0, Opacity = 0.5 }
+            { Color = green, BlurRadius = 8, ShadowDepth = 0, Opacity = 0.5 }
         };
         PinsCanvas.Children.Add(_linkLabel);
     }
@@ -339,11 +339,11 @@ public partial class ServerMapWindow : UserControl
             pulse.RenderTransform = pScale;
             Canvas.SetLeft(pulse, 1); Canvas.SetTop(pulse, 45);
             wrap.Children.Add(pulse);
-            var k = new DoubleAnimation(1, 3, TimeSpan.FromSeconds(2.0)) { RepeatBehavior = RepeatBehavior.Forever };
-            var fadeO = new DoubleAnimation(0.8, 0, TimeSpan.FromSeconds(2.0)) { RepeatBehavior = RepeatBehavior.Forever };
-            pScale.BeginAnimation(ScaleTransform.ScaleXProperty, k);
-            pScale.BeginAnimation(ScaleTransform.ScaleYProperty, k);
-            pulse.BeginAnimation(OpacityProperty, fadeO);
+            var expand = new DoubleAnimation(1, 3, TimeSpan.FromSeconds(2.0)) { RepeatBehavior = RepeatBehavior.Forever };
+            var fade = new DoubleAnimation(0.8, 0, TimeSpan.FromSeconds(2.0)) { RepeatBehavior = RepeatBehavior.Forever };
+            pScale.BeginAnimation(ScaleTransform.ScaleXProperty, expand);
+            pScale.BeginAnimation(ScaleTransform.ScaleYProperty, expand);
+            pulse.BeginAnimation(OpacityProperty, fade);
         }
 
         var peg = new Ellipse { Width = 8, Height = 8, Fill = new SolidColorBrush(active ? Colors.White : Color.FromRgb(154, 149, 184)),

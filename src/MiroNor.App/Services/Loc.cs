@@ -7,7 +7,7 @@ public sealed class Loc : INotifyPropertyChanged
 {
     public static Loc I { get; } = new();
 
-    public static readonly (string, string)[] Languages = { ("ru", "Русский"), ("en", "English") };
+    public static readonly (string Code, string Name)[] Languages = { ("ru", "Русский"), ("en", "English") };
 
     /// <summary>После смены языка — для текста, посчитанного в коде.</summary>
     public static event Action? LanguageChanged;
@@ -24,7 +24,7 @@ public sealed class Loc : INotifyPropertyChanged
 
     public void SetLanguage(string code)
     {
-        if (Languages.All(l => l.Item1 != code) || code == Current) return;
+        if (Languages.All(l => l.Code != code) || code == Current) return;
         Current = code;
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item[]"));
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Current)));
