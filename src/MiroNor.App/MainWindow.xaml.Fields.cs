@@ -544,7 +544,7 @@ namespace MiroNor.App
 		{
 			if (!Dispatcher.CheckAccess())
 			{
-				base.Dispatcher.Invoke(RefreshAccountSection);
+				Dispatcher.Invoke(RefreshAccountSection);
 			}
 			else
 			{
@@ -555,8 +555,8 @@ namespace MiroNor.App
 		private void RefreshAccountSection()
 		{
 			bool signedIn = Session.SignedIn;
-			AccLoggedIn.Visibility = (signedIn ? Visibility.Visible : Visibility.Collapsed);
-			AccLoggedOut.Visibility = (signedIn ? Visibility.Collapsed : Visibility.Visible);
+			AccLoggedIn.Visibility = signedIn ? Visibility.Visible : Visibility.Collapsed;
+			AccLoggedOut.Visibility = signedIn ? Visibility.Collapsed : Visibility.Visible;
 			if (signedIn)
 			{
 				AccountEmailText.Text = Session.Account?.Email ?? "";
@@ -576,9 +576,9 @@ namespace MiroNor.App
 				RefreshAccountSection();
 				if (Session.SignedIn)
 				{
-					ShowAnnouncementAsync();
-					CheckAchievementsAsync();
-					if (PanelWheel.Visibility == Visibility.Visible) LoadWheelAsync();
+					_ = ShowAnnouncementAsync();
+					_ = CheckAchievementsAsync();
+					if (PanelWheel.Visibility == Visibility.Visible) _ = LoadWheelAsync();
 				}
 			};
 			ShowOverlay(authWindow);
@@ -659,7 +659,7 @@ namespace MiroNor.App
 		{
 			if (!Dispatcher.CheckAccess())
 			{
-				base.Dispatcher.Invoke(ShakeWindow);
+				Dispatcher.Invoke(ShakeWindow);
 				return;
 			}
 			if (ShakeT == null)
@@ -733,13 +733,13 @@ namespace MiroNor.App
 		{
 			if (!Dispatcher.CheckAccess())
 			{
-				base.Dispatcher.Invoke(delegate
+				Dispatcher.Invoke(delegate
 				{
 					ShowAchievementBanner(u);
 				});
 				return;
 			}
-			AchievementIcon.Text = (string.IsNullOrEmpty(u.Icon) ? "🏆" : u.Icon);
+			AchievementIcon.Text = string.IsNullOrEmpty(u.Icon) ? "🏆" : u.Icon;
 			AchievementTitle.Text = u.Title;
 			AchievementCoins.Text = $"+{u.Coins}";
 			int token = ++_achToken;
@@ -765,7 +765,7 @@ namespace MiroNor.App
 			});
 			Task.Delay(3200).ContinueWith(delegate
 			{
-				base.Dispatcher.Invoke(delegate
+				Dispatcher.Invoke(delegate
 				{
 					_achDue = token == _achToken && _achDragging;
 					if (token == _achToken && !_achDragging)
@@ -830,7 +830,7 @@ namespace MiroNor.App
 			if (Math.Abs(dx) > 80.0)
 			{
 				_achToken++;
-				int dir = ((!(dx < 0.0)) ? 1 : (-1));
+				int dir = dx < 0.0 ? -1 : 1;
 				DoubleAnimation fly = new DoubleAnimation(dx, dir * 700, Ms(260.0))
 				{
 					EasingFunction = new CubicEase

@@ -197,11 +197,10 @@ namespace MiroNor.App
                     // Смена отпечатка на лету (без выдачи нового конфига)
                     for (int attempt = 0; attempt < _lastReality.VariantCount; attempt++)
                     {
-                        var reality = _lastReality;
-                        reality.ApplyVariant(++AppPrefs.VariantIndex);
+                        _lastReality.ApplyVariant(++AppPrefs.VariantIndex);
                         try
                         {
-                            await SingBoxManager.ConnectAsync(reality);
+                            await SingBoxManager.ConnectAsync(_lastReality);
                             if (await SingBoxManager.CheckAsync()) return;
                         }
                         catch { }
@@ -216,14 +215,12 @@ namespace MiroNor.App
                     SetStatus(VpnState.Error, Loc.T("err_server_down"));
                     return;
                 }
-                {
-                    // Сдавайся аккуратно: без tun отключение = возврат прокси/маршрута Windows
-                    SingBoxManager.Disconnect();
-                    _reality = false;
-                    StopWatchdog();
-                    SetStatus(VpnState.Error, Loc.T("err_server_down"));
-                    await RefreshStatusAsync();
-                }
+                // Сдавайся аккуратно: без tun отключение = возврат прокси/маршрута Windows
+                SingBoxManager.Disconnect();
+                _reality = false;
+                StopWatchdog();
+                SetStatus(VpnState.Error, Loc.T("err_server_down"));
+                await RefreshStatusAsync();
             }
             finally { _watchBusy = false; }
         }

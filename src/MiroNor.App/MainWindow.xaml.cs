@@ -63,7 +63,7 @@ namespace MiroNor.App
                     BorderThickness = new Thickness(1), Padding = new Thickness(9, 6, 10, 6), Margin = new Thickness(3)
                 };
                 var row = new StackPanel { Orientation = Orientation.Horizontal };
-                var ic = TypeIcon(p.Type, 14); ic.VerticalAlignment = VerticalAlignment.Center; if (ic is System.Windows.FrameworkElement fe1) fe1.Margin = new Thickness(0, 0, 6, 0);
+                var ic = TypeIcon(p.Type, 14); ic.VerticalAlignment = VerticalAlignment.Center; ic.Margin = new Thickness(0, 0, 6, 0);
                 row.Children.Add(ic);
                 row.Children.Add(new TextBlock { Text = ShortLabel(p), FontSize = 12, FontWeight = FontWeights.SemiBold, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center });
                 row.Children.Add(new TextBlock { Text = "  " + p.Percent.ToString("0.#") + "%", FontSize = 11, Foreground = (Brush)FindResource("TextMuted"), VerticalAlignment = VerticalAlignment.Center });
@@ -85,8 +85,8 @@ namespace MiroNor.App
             for (int i = 0; i < count; i++)
             {
                 int seed = (_confSeed++ * 2654435761L).GetHashCode();
-                double fx = Math.Abs((int)(seed % 1000)) / 1000.0;
-                int ci = Math.Abs((int)(seed / 7) % ConfettiColors.Length);
+                double fx = Math.Abs(seed % 1000) / 1000.0;
+                int ci = Math.Abs(seed / 7 % ConfettiColors.Length);
                 bool isLong = i % 5 == 0;
                 var rect = new Rectangle { Width = isLong ? 5 : 8, Height = isLong ? 20 : 12, RadiusX = 2, RadiusY = 2, Fill = new SolidColorBrush(ConfettiColors[ci]), Opacity = 0.95 };
                 var rot = new RotateTransform(0);
@@ -95,7 +95,7 @@ namespace MiroNor.App
                 Canvas.SetLeft(rect, xStart);
                 Canvas.SetTop(rect, -20 - (i % 6) * 30);
                 ConfettiHost.Children.Add(rect);
-                double dur = 1.5 + (Math.Abs((int)(seed / 13 % 100)) / 100.0) * 1.2;
+                double dur = 1.5 + (Math.Abs(seed / 13 % 100) / 100.0) * 1.2;
                 double drift = seed % 2 == 0 ? 60 : -60;
                 rect.BeginAnimation(Canvas.TopProperty, new DoubleAnimation(-20, h + 40, new Duration(TimeSpan.FromSeconds(dur))) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseIn } });
                 rect.BeginAnimation(Canvas.LeftProperty, new DoubleAnimation(xStart, xStart + drift, new Duration(TimeSpan.FromSeconds(dur))));

@@ -263,7 +263,7 @@ public partial class PaywallView : UserControl
         }
         catch
         {
-            PaywallError.Foreground = (Brush)Brush("#F87171");
+            PaywallError.Foreground = Brush("#F87171");
             Err(PaywallError, Loc.T("err_no_server"));
         }
         finally { Unbusy(TrialBtn, "🎁  " + Loc.T("paywall_trial_btn")); }
@@ -335,12 +335,12 @@ public partial class PaywallView : UserControl
         }
         catch (AuthException ex)
         {
-            PaywallError.Foreground = (Brush)Brush("#F87171");
+            PaywallError.Foreground = Brush("#F87171");
             Err(PaywallError, ex.Message);
         }
         catch (Exception)
         {
-            PaywallError.Foreground = (Brush)Brush("#F87171");
+            PaywallError.Foreground = Brush("#F87171");
             Err(PaywallError, Loc.T("err_no_server"));
         }
         finally { UpdateCta(); PaywallBtn.IsEnabled = true; }

@@ -198,7 +198,7 @@ public class AuthApiClient
             req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
         var resp = await _http.SendAsync(req);
         if (!resp.IsSuccessStatusCode) await ThrowApiAsync(resp);
-        if (typeof(T) == typeof(object)) return default(T) !;
+        if (typeof(T) == typeof(object)) return default(T)!;
         return (await resp.Content.ReadFromJsonAsync<T>(Json))!;
     }
 
@@ -207,7 +207,7 @@ public class AuthApiClient
         var resp = await _http.PostAsJsonAsync(path, body);
         if (!resp.IsSuccessStatusCode) await ThrowApiAsync(resp);
         // Для void-ответов (T = object) тело не читаем и возвращаем null
-        if (typeof(T) == typeof(object)) return default(T) !;
+        if (typeof(T) == typeof(object)) return default(T)!;
         return (await resp.Content.ReadFromJsonAsync<T>(Json))!;
     }
 
