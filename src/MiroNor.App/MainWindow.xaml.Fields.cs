@@ -527,8 +527,6 @@ namespace MiroNor.App
 
 		internal System.Windows.Controls.ContentControl OverlayBody;
 
-		private bool _contentLoaded;
-
 		private void InitAccountSection()
 		{
 			Session.Changed += OnAccountSectionChanged;
